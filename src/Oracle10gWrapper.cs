@@ -648,7 +648,7 @@ namespace DataProviders.Oracle10g
 		}
 		public bool EliminarDias(IDataContext cntx, int idPersona, DateTime fromDate, DateTime toDate)
 		{
-			return true;
+			return intEliminarDias(cntx, idPersona, fromDate, toDate);
 		}
 
 		public IList<InfoDia> ObtenerDias(IDataContext cntx, int idPersona, DateTime fechaInicial,
@@ -720,6 +720,7 @@ namespace DataProviders.Oracle10g
 			                  		OracleDbType.Int32, OracleDbType.Int32
 			                  	};
 
+			bool ok = true;
 			foreach (InfoDia id in IDs)
 			{
 				using (OracleCommand ora_cmd = context.Conexion.CreateCommand())
@@ -728,7 +729,8 @@ namespace DataProviders.Oracle10g
 					ora_cmd.CommandType = CommandType.StoredProcedure;
 					ora_cmd.CommandText = "GuardarDia_v2";
 					CreaParametrosSQL(ora_cmd, ParamNames2, paramValores2, paramTipos2);
-					intGuardarDia(id, ora_cmd);
+					if (!intGuardarDia(id, ora_cmd))
+						ok = false;
 					DisposeParameters(ora_cmd.Parameters);
 				}
 			}
@@ -736,7 +738,7 @@ namespace DataProviders.Oracle10g
 			if (Logger.DebugEnabled)
 				Logger.Debug("Guardar {0} Dias en {1} ms.", IDs.Count, TimeMonitor.ToMilliseconds(hop));
 
-			return false;
+			return ok;
 		}
 
 		private static bool intGuardarDia(InfoDia id, OracleCommand cmd)
