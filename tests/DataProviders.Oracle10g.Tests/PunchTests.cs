@@ -104,10 +104,11 @@ namespace DataProviders.Oracle10g.Tests
 		[Fact]
 		public void FinRecuperacion_NextIdFollowsRecoveredPunches()
 		{
-			const int recovered = 1500000000;
 			Db.Run((db, cntx) =>
 			{
-				db.EliminarMarcaje(cntx, recovered);
+				InfoMarcaje before = Punch(1006, Day);
+				db.GuardarMarcaje(cntx, before);
+				int recovered = before.IDMarcaje + 1000;
 				Assert.True(db.InicioRecuperacion(cntx));
 				Assert.True(db.GuardarMarcaje(cntx, Punch(1006, Day, recovered)));
 				Assert.True(db.FinRecuperacion(cntx));
