@@ -19,7 +19,7 @@ client() { mariadb --protocol=socket --socket="$SOCK" -uroot "$@"; }
 if ! client -e "SELECT 1" >/dev/null 2>&1; then
 	if [ ! -d "$DATA/db/mysql" ]; then
 		mkdir -p "$DATA/db"
-		mariadb-install-db --user=root --datadir="$DATA/db" --auth-root-authentication-method=socket >/dev/null
+		mariadb-install-db --user=root --datadir="$DATA/db" --auth-root-authentication-method=socket >"$DATA/install.log" 2>&1
 	fi
 	mariadbd --no-defaults --user=root --datadir="$DATA/db" --socket="$SOCK" --pid-file="$DATA/mariadb.pid" \
 		--bind-address=127.0.0.1 --port="$PORT" --sql-mode=ORACLE --lower-case-table-names=1 \
