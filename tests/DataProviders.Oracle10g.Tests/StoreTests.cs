@@ -58,18 +58,19 @@ namespace DataProviders.Oracle10g.Tests
 		public void NuevoComentario_HayComentarios_ObtenerComentarios()
 		{
 			DateTime dia = new DateTime(2031, 5, 6);
+			const TipoComentario Dia = (TipoComentario)1;
 			Db.Run((db, cntx) =>
 			{
-				db.DeleteElements(cntx, "MENSAJES", Db.Where("ID", 1009));
-				Assert.False(db.HayComentarios(cntx, TipoComentario.Marcaje, 1009, dia));
-				Assert.True(db.NuevoComentario(cntx, dia, TipoComentario.Marcaje, 1009, dia, "revisar", "ana", "10.1.1.1"));
-				Assert.True(db.NuevoComentario(cntx, dia, TipoComentario.Marcaje, 1009, DateTime.MinValue, "sin día", "luis", null));
+				db.DeleteElements(cntx, "MENSAJES", new Dictionary<string, object> { { "TIPO", 1 }, { "ID", 1009 } });
+				Assert.False(db.HayComentarios(cntx, Dia, 1009, dia));
+				Assert.True(db.NuevoComentario(cntx, dia, Dia, 1009, dia, "revisar", "ana", "10.1.1.1"));
+				Assert.True(db.NuevoComentario(cntx, dia, Dia, 1009, DateTime.MinValue, "sin día", "luis", null));
 
-				Assert.True(db.HayComentarios(cntx, TipoComentario.Marcaje, 1009, dia));
-				InfoComment comment = db.ObtenerComentarios(cntx, TipoComentario.Marcaje, 1009, dia).Single();
-				Assert.Equal((TipoComentario.Marcaje, 1009, dia, "revisar", "ana", "10.1.1.1"),
+				Assert.True(db.HayComentarios(cntx, Dia, 1009, dia));
+				InfoComment comment = db.ObtenerComentarios(cntx, Dia, 1009, dia).Single();
+				Assert.Equal((Dia, 1009, dia, "revisar", "ana", "10.1.1.1"),
 					(comment.Tipo, comment.Id, comment.Dia, comment.Texto, comment.Usuario, comment.IP));
-				Assert.Equal("sin día", db.ObtenerComentarios(cntx, TipoComentario.Marcaje, 1009, DateTime.MinValue).Single().Texto);
+				Assert.Equal("sin día", db.ObtenerComentarios(cntx, Dia, 1009, DateTime.MinValue).Single().Texto);
 			});
 		}
 
