@@ -5,7 +5,7 @@
 # leaves it running; the schema is loaded again each time (it only creates what is missing).
 set -euo pipefail
 cd "$(dirname "$0")/.."
-PORT="${ORACLE10G_PORT:-13306}"
+PORT=13306
 DATA="$PWD/stubs/.mariadb"
 SOCK="$DATA/mariadb.sock"
 
