@@ -62,14 +62,20 @@ namespace DataProviders.Oracle10g
             catch (Exception exc)
             {
                 Oracle10gWrapper.LoggerError(exc, null);
-                // Any failure in commit or release returns false, and the fields after the failing
-                // step keep their old values.
+                // Any failure in commit or release returns false; the transaction (not committed) and
+                // the connection are still released.
+                if (tran != null)
+                    tran.Dispose();
+                if (conn != null)
+                    conn.Dispose();
+                tran = null;
+                conn = null;
                 return false;
             }
         }
         public bool TestConnection()
         {
-            return (conn != null && conn.State == ConnectionState.Open);
+            return (conn != null && conn.State == ConnectionState.Open && tran != null);
         }
         public OracleConnection Conexion { get { return conn; } }
         public OracleTransaction Transaccion { get { return tran; } }

@@ -95,24 +95,32 @@ namespace DataProviders.Oracle10g
 			OracleConnection ora_connection = intOpen(ref dbFile);
 			if (ora_connection == null)
 				return null;
-			using (OracleCommand ora_cmd = ora_connection.CreateCommand())
+			try
 			{
-				ora_cmd.CommandText = "SELECT COUNT(IDTYPE) FROM AppData";
-				using (OracleDataReader reader = ora_cmd.ExecuteReader())
+				using (OracleCommand ora_cmd = ora_connection.CreateCommand())
 				{
-					reader.Read();
-					int nElems = (int)reader.GetDecimal(0);
-					if (nElems == 0)
+					ora_cmd.CommandText = "SELECT COUNT(IDTYPE) FROM AppData";
+					using (OracleDataReader reader = ora_cmd.ExecuteReader())
 					{
-						bTryToCreate = true;
-						reader.Close();
-						ora_connection.Close();
-						return null;
+						reader.Read();
+						int nElems = (int)reader.GetDecimal(0);
+						if (nElems == 0)
+						{
+							bTryToCreate = true;
+							reader.Close();
+							ora_connection.Close();
+							return null;
+						}
+						else
+							reader.Close();
 					}
-					else
-						reader.Close();
+					DisposeParameters(ora_cmd.Parameters);
 				}
-				DisposeParameters(ora_cmd.Parameters);
+			}
+			catch
+			{
+				ora_connection.Close();
+				throw;
 			}
 			ora_connection.Close();
 			Oracle10gWrapper db = new Oracle10gWrapper();
@@ -2037,11 +2045,16 @@ namespace DataProviders.Oracle10g
 					sb.Length = sb.Length - 1;
 					sb.Append("); END IF; end;");
 
+					var condiciones = new List<OracleParameter>();
+					foreach (OracleParameter param in cmd.Parameters)
+						if (!values.ContainsKey(param.ParameterName.Substring("param".Length)))
+							condiciones.Add(param);
 					cmd.Parameters.Clear();
 					foreach (KeyValuePair<string, object> value in values)
 					{
 						cmd.Parameters.Add("param" + value.Key, value.Value);
 					}
+					condiciones.ForEach(param => cmd.Parameters.Add(param));
 
 					cmd.CommandText = sb.ToString();
 					var res = cmd.ExecuteScalar();

@@ -26,7 +26,8 @@ namespace DataProviders.Oracle10g.Tests
 				Assert.True(db.SaveElement(cntx, "AppData", new Dictionary<string, object>(key) { { "NAME", "cambiado" } }, key));
 				key["IDELEM"] = 2;
 				Assert.True(db.SaveElement(cntx, "AppData", new Dictionary<string, object>(key) { { "NAME", "otro" } }, key));
-				Assert.Equal(new[] { "cambiado", "otro" }, Names(db.GetElements(cntx, "AppData", Db.Where("IDTYPE", 92), "IDELEM")));
+				Assert.True(db.SaveElement(cntx, "AppData", new Dictionary<string, object> { { "NAME", "por clave" } }, key));
+				Assert.Equal(new[] { "cambiado", "por clave" }, Names(db.GetElements(cntx, "AppData", Db.Where("IDTYPE", 92), "IDELEM")));
 
 				Assert.True(db.DeleteElements(cntx, "AppData", key));
 				Assert.Equal(new[] { "cambiado" }, Names(db.GetElements(cntx, "AppData", Db.Where("IDTYPE", 92), null)));
