@@ -79,10 +79,9 @@ namespace DataProviders.Oracle10g
         }
         public OracleConnection Conexion { get { return conn; } }
         public OracleTransaction Transaccion { get { return tran; } }
-        internal static IDataContext CreateContext(IDataAdapter db, string fileName)
+        internal static IDataContext CreateContext(IDataAdapter db, string connString)
         {
-            // The second argument is passed straight through as the Oracle connection string.
-            return new Oracle10gContext(db, fileName);
+            return new Oracle10gContext(db, connString);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace DataProviders.Oracle10g
 	{
 		private static readonly DateTime DateMin = new DateTime(1753, 1, 1);
 		private const string esp = " ";
-		private string fileName;
+		private string connString;
 		private static string memcacheInstanceName;
 
 		private Oracle10gWrapper()
@@ -28,7 +28,7 @@ namespace DataProviders.Oracle10g
 
 		public IDataContext CreateContext()
 		{
-			return Oracle10gContext.CreateContext(this, this.fileName);
+			return Oracle10gContext.CreateContext(this, this.connString);
 		}
 
 		public bool Close()
@@ -124,7 +124,7 @@ namespace DataProviders.Oracle10g
 			}
 			ora_connection.Close();
 			Oracle10gWrapper db = new Oracle10gWrapper();
-			db.fileName = dbFile;
+			db.connString = dbFile;
 			return db;
 		}
 
@@ -136,43 +136,43 @@ namespace DataProviders.Oracle10g
 
 			ora_connection.Close();
 			Oracle10gWrapper db = new Oracle10gWrapper();
-			db.fileName = dbFile;
+			db.connString = dbFile;
 			return db;
 		}
 
-		private static InfoMarcaje DataToMarcaje(OracleDataReader table)
+		private static InfoMarcaje DataToMarcaje(OracleDataReader reader)
 		{
 			InfoMarcaje t = new InfoMarcaje();
-			t.IDMarcaje = (int)table.GetDecimal(0);
-			t.FechaHora = table.GetDateTime(1);
-			t.IDPersona = (int)table.GetDecimal(2);
-			t.NumeroIncidencia = table.IsDBNull(5) ? -1 : (int)table.GetDecimal(5);
-			t.Origen = (OrigenMarcaje)(int)table.GetDecimal(6);
-			t.Tipo = (TipoMarcaje)(int)table.GetDecimal(7);
-			t.Estado = (EstadoMarcaje)(int)table.GetDecimal(8);
-			if (table.IsDBNull(9))
+			t.IDMarcaje = (int)reader.GetDecimal(0);
+			t.FechaHora = reader.GetDateTime(1);
+			t.IDPersona = (int)reader.GetDecimal(2);
+			t.NumeroIncidencia = reader.IsDBNull(5) ? -1 : (int)reader.GetDecimal(5);
+			t.Origen = (OrigenMarcaje)(int)reader.GetDecimal(6);
+			t.Tipo = (TipoMarcaje)(int)reader.GetDecimal(7);
+			t.Estado = (EstadoMarcaje)(int)reader.GetDecimal(8);
+			if (reader.IsDBNull(9))
 				t.NumeroTarjeta = null;
 			else
-				t.NumeroTarjeta = table.GetString(9);
-			if (table.IsDBNull(10))
+				t.NumeroTarjeta = reader.GetString(9);
+			if (reader.IsDBNull(10))
 				t.IP = null;
 			else
-				t.IP = table.GetString(10);
-			if (table.IsDBNull(11))
+				t.IP = reader.GetString(10);
+			if (reader.IsDBNull(11))
 				t.Usuario = null;
 			else
-				t.Usuario = table.GetString(11);
-			if (table.FieldCount > 12)
+				t.Usuario = reader.GetString(11);
+			if (reader.FieldCount > 12)
 			{
-				t.Lat = table.IsDBNull(12) ? -1 : table.GetDecimal(12);
-				t.Long = table.IsDBNull(13) ? -1 : table.GetDecimal(13);
-				t.MobileId = table.IsDBNull(14) ? null : table.GetString(14);
-                t.Crc = table.IsDBNull(15) ? (uint)0 : (uint)table.GetDecimal(15);
+				t.Lat = reader.IsDBNull(12) ? -1 : reader.GetDecimal(12);
+				t.Long = reader.IsDBNull(13) ? -1 : reader.GetDecimal(13);
+				t.MobileId = reader.IsDBNull(14) ? null : reader.GetString(14);
+                t.Crc = reader.IsDBNull(15) ? (uint)0 : (uint)reader.GetDecimal(15);
 			}
-			if (!table.IsDBNull(3))
-				t.IdTerminal = (int)table.GetDecimal(3);
-			if (!table.IsDBNull(4))
-				t.NumeroLector = (int)table.GetDecimal(4);
+			if (!reader.IsDBNull(3))
+				t.IdTerminal = (int)reader.GetDecimal(3);
+			if (!reader.IsDBNull(4))
+				t.NumeroLector = (int)reader.GetDecimal(4);
 
 			return t;
 		}
@@ -200,15 +200,15 @@ namespace DataProviders.Oracle10g
 
 					ora_cmd.CommandType = CommandType.StoredProcedure;
 					ora_cmd.CommandText = "ObtenerMarcajesXPersonaYFec_v2";
-					using (OracleDataReader table = ora_cmd.ExecuteReader())
+					using (OracleDataReader reader = ora_cmd.ExecuteReader())
 					{
-						table.SetFetchSize((dtFinal - dtInicial).Days * 2);
-						while (table.Read())
+						reader.SetFetchSize((dtFinal - dtInicial).Days * 2);
+						while (reader.Read())
 						{
-							InfoMarcaje t = DataToMarcaje(table);
+							InfoMarcaje t = DataToMarcaje(reader);
 							marcajes.Add(t);
 						}
-						table.Close();
+						reader.Close();
 					}
 
 					DisposeParameters(ora_cmd.Parameters);
@@ -237,21 +237,21 @@ namespace DataProviders.Oracle10g
 			}
 			if (ex is OracleException)
 			{
-				StringBuilder oracleerros = new StringBuilder();
+				StringBuilder oracleErrors = new StringBuilder();
 				OracleException oraex = ex as OracleException;
 				if (oraex.Errors != null)
 				{
 					foreach (OracleError oe in (ArrayList)oraex.Errors)
 					{
-						oracleerros.AppendFormat(
+						oracleErrors.AppendFormat(
 							"Error Number: {0}; Message: {1}, Procedure: {2}, Source: {3}",
 							oe.Number, oe.Message, oe.Procedure, oe.Source);
 					}
 				}
 
-				if (oracleerros.Length > 0)
+				if (oracleErrors.Length > 0)
 				{
-					Logger.Error("Oracle Errors: {0}", oracleerros);
+					Logger.Error("Oracle Errors: {0}", oracleErrors);
 				}
 			}
 		}
@@ -1231,7 +1231,7 @@ namespace DataProviders.Oracle10g
 
 		public List<InfoComment> ObtenerComentarios(IDataContext cntx, TipoComentario tipo, int id, DateTime dia)
 		{
-			List<InfoComment> marcajes = null;
+			List<InfoComment> comentarios = null;
 			try
 			{
 				Oracle10gContext context = cntx as Oracle10gContext;
@@ -1253,10 +1253,10 @@ namespace DataProviders.Oracle10g
 					{
 						if (reader != null)
 						{
-							marcajes = new List<InfoComment>();
+							comentarios = new List<InfoComment>();
 							while (reader.Read())
 							{
-								var marc = new InfoComment(
+								var comentario = new InfoComment(
 									SQLInt2Int(reader, 0), // IDMENSAJE
 									(TipoComentario)SQLInt2Int(reader, 1), // TIPO
 									SQLInt2Int(reader, 2), // ID
@@ -1267,7 +1267,7 @@ namespace DataProviders.Oracle10g
                                     SQLString2String(reader, 6) // IP									
 									);
 
-								marcajes.Add(marc);
+								comentarios.Add(comentario);
 							}
 							reader.Close();
 						}
@@ -1281,7 +1281,7 @@ namespace DataProviders.Oracle10g
 				LoggerError(ex);
 			}
 
-			return marcajes;
+			return comentarios;
 		}
 
 		public bool EliminarMarcajeAccesos(IDataContext cntx, int id)
@@ -1932,13 +1932,13 @@ namespace DataProviders.Oracle10g
 			if (valores == null)
 				return null;
 			var sb = new StringBuilder();
-			var first = false;
+			var hayValores = false;
 			sb.AppendFormat("({0} IN (", campo);
 
 			int nVal = 0;
 			foreach (var item in valores)
 			{
-				first = true;
+				hayValores = true;
 				nVal++;
 				if (nVal >= 1000)
 				{
@@ -1949,7 +1949,7 @@ namespace DataProviders.Oracle10g
 				sb.AppendFormat("{0},", item);
 			}
 
-			if (!first)
+			if (!hayValores)
 				return null;
 
 			sb.Length = sb.Length - 1;

@@ -49,9 +49,9 @@ namespace DataProviders.Oracle10g
             reader.FetchSize = Math.Abs((rowSize == 0 ? DefaultRowSize : rowSize) * rows);
         }
 
-        public static byte[] GetBlob(this OracleDataReader reader, int rowIndex)
+        public static byte[] GetBlob(this OracleDataReader reader, int columnIndex)
         {
-            if (reader.IsDBNull(rowIndex))
+            if (reader.IsDBNull(columnIndex))
                 return null;
 
             using (var stream = new MemoryStream())
@@ -62,7 +62,7 @@ namespace DataProviders.Oracle10g
 
                 do
                 {
-                    size = reader.GetBytes(rowIndex, offset, buffer, 0, BufferSize);
+                    size = reader.GetBytes(columnIndex, offset, buffer, 0, BufferSize);
 
                     stream.Write(buffer, 0, (int)size);
                     offset += size;
