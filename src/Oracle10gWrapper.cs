@@ -205,8 +205,7 @@ namespace DataProviders.Oracle10g
 						reader.SetFetchSize((dtFinal - dtInicial).Days * 2);
 						while (reader.Read())
 						{
-							InfoMarcaje t = DataToMarcaje(reader);
-							marcajes.Add(t);
+							marcajes.Add(DataToMarcaje(reader));
 						}
 						reader.Close();
 					}
@@ -241,7 +240,7 @@ namespace DataProviders.Oracle10g
 				OracleException oraex = ex as OracleException;
 				if (oraex.Errors != null)
 				{
-					foreach (OracleError oe in (ArrayList)oraex.Errors)
+					foreach (OracleError oe in oraex.Errors)
 					{
 						oracleErrors.AppendFormat(
 							"Error Number: {0}; Message: {1}, Procedure: {2}, Source: {3}",
@@ -522,8 +521,7 @@ namespace DataProviders.Oracle10g
 		{
 			long tickStart = TimeMonitor.Ticks;
 			bool ok = intEliminarMarcajes(cntx as Oracle10gContext, idPersona, fromDate, toDate);
-			long hop = TimeMonitor.Ticks - tickStart;
-			Logger.Debug("EliminarMarcajes de {0} en {1} ms.", idPersona, TimeMonitor.ToMilliseconds(hop));
+			Logger.Debug("EliminarMarcajes de {0} en {1} ms.", idPersona, TimeMonitor.ToMilliseconds(TimeMonitor.Ticks - tickStart));
 			return ok;
 		}
 
@@ -577,7 +575,7 @@ namespace DataProviders.Oracle10g
 			int idpersona = (int)reader.GetDecimal(0);
 			DateTime dia = reader.GetDateTime(1);
 
-			InfoDia t = new InfoDia(idpersona, dia)
+			return new InfoDia(idpersona, dia)
 			            	{
 			            		valores = reader.GetBlob(5),
 			            		id = (int) reader.GetDecimal(6),
@@ -592,7 +590,6 @@ namespace DataProviders.Oracle10g
 			            		arrastraWO = reader.IsDBNull(12) ? (uint?) null : (uint) reader.GetDecimal(12),
 			            		diaInicioWO = reader.IsDBNull(13) ? (uint?) null : (uint) reader.GetDecimal(13)
 			            	};
-			return t;
 		}
 
 		public bool InicioRecuperacion(IDataContext cntx)
@@ -719,7 +716,7 @@ namespace DataProviders.Oracle10g
 			                       		"@VALORES", "@MINFIN", "@DragTT", "@DaysTT", "@DragWA", "@DaysWA", "@DragWO",
 			                       		"@DaysWO"
 			                       	};
-			object[] paramValores2 = new object[13];
+			object[] paramValores2 = new object[ParamNames2.Length];
 			var paramTipos2 = new[]
 			                  	{
 			                  		OracleDbType.Int32, OracleDbType.Date, OracleDbType.Int32,
@@ -742,9 +739,8 @@ namespace DataProviders.Oracle10g
 					DisposeParameters(ora_cmd.Parameters);
 				}
 			}
-			long hop = TimeMonitor.Ticks - tickStart;
 			if (Logger.DebugEnabled)
-				Logger.Debug("Guardar {0} Dias en {1} ms.", IDs.Count, TimeMonitor.ToMilliseconds(hop));
+				Logger.Debug("Guardar {0} Dias en {1} ms.", IDs.Count, TimeMonitor.ToMilliseconds(TimeMonitor.Ticks - tickStart));
 
 			return ok;
 		}
@@ -950,7 +946,7 @@ namespace DataProviders.Oracle10g
 					}
 					cmd.CommandType = CommandType.Text;
 					cmd.Prepare();
-					return (int)(decimal)cmd.ExecuteScalar() > 0;
+					return (decimal)cmd.ExecuteScalar() > 0;
 				}
 			}
 			catch (Exception)
@@ -1959,7 +1955,6 @@ namespace DataProviders.Oracle10g
 
 		public DataTable GetElements(IDataContext cntx, string tableName, Dictionary<string, object> conditions, string order)
 		{
-			long tickStart = TimeMonitor.Ticks;
 			var client = cntx as Oracle10gContext;
 			if (!OkContext(client))
 				return null;
@@ -2003,8 +1998,6 @@ namespace DataProviders.Oracle10g
 			 *	INSERT INTO tableName(values) VALUES(valores del dic);
 			 * END IF;
 			 */
-
-			long tickStart = TimeMonitor.Ticks;
 
 			try
 			{
